@@ -39,10 +39,10 @@ namespace Example
     public class ShopUnitOfWork : BaseTrackedUnitOfWork
     {
         private readonly ILogger _logger;
-        private Dictionary<long, List<Order>> _addedByUser = new Dictionary<long, List<Order>>();
+        private readonly Dictionary<long, List<Order>> _addedByUser = new Dictionary<long, List<Order>>();
         private List<string> _added;
         private List<string> _deleted;
-        private List<AmountChange> _amountChanges = new List<AmountChange>();
+        private readonly List<AmountChange> _amountChanges = new List<AmountChange>();
 
         public ShopUnitOfWork(ShopContext context, ILogger logger)
             : base(context)
