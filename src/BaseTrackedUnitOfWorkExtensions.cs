@@ -38,10 +38,10 @@ namespace Sellerix.DAL.TrackedUnitOfWork.Core
                     var oldPropertyValue = property.OriginalValue;
                     // "added" is the new value compared to the old one. It is positive when the
                     // new value is larger (new 5 over old 3), zero when equal and negative when
-                    // smaller.
+                    // smaller. A null value counts as smaller than any other.
                     logger.LogInformation("Tracked entry: {0}, id={1}, change property '{2}': new={3}, added={4}",
                         typeof(T),
-                        id, property.Metadata.Name, newPropertyValue, newPropertyValue.CompareTo(oldPropertyValue));
+                        id, property.Metadata.Name, newPropertyValue, Comparer<TPropertyType>.Default.Compare(newPropertyValue, oldPropertyValue));
                 }
             }
         }

@@ -233,6 +233,14 @@ namespace TrackedUnitOfWork.Tests
             var record = Assert.Single(logger.Collector.GetSnapshot());
             Assert.Equal(LogLevel.Information, record.Level);
             Assert.Contains("new=5, added=1", record.Message);
+
+            change.Name = "a";
+            item.Name = null;
+            _context.ChangeTracker.DetectChanges();
+            _context.Entry(item).TryTrackModifiedProperty(change, item.Id, i => i.Name, (c, v) => c.Name = v, logger);
+
+            Assert.Null(change.Name);
+            Assert.Contains("added=-1", logger.LatestRecord.Message);
         }
     }
 }
