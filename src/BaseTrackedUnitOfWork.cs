@@ -137,10 +137,10 @@ namespace Sellerix.DAL.TrackedUnitOfWork.Core
         {
             var userIds = new HashSet<long>();
 
-            // Entries in every state count, Unchanged included, and the set drops duplicate ids.
+            // Entries in every state but Unchanged count, and the set drops duplicate ids.
             foreach (var e in _context.ChangeTracker.Entries())
             {
-                if (e.Entity is IUserRelated userRelated)
+                if (e.State != EntityState.Unchanged && e.Entity is IUserRelated userRelated)
                 {
                     userIds.Add(userRelated.UserId);
                 }

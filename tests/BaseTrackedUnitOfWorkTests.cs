@@ -165,7 +165,7 @@ namespace TrackedUnitOfWork.Tests
         }
 
         [Fact]
-        public void ChangedUserIds_HoldsEachTrackedUserOnce_UnchangedIncluded()
+        public void ChangedUserIds_HoldsEachChangedUserOnce_UnchangedLeftOut()
         {
             Add(1, "a");
             _context.SaveChanges();
@@ -173,7 +173,7 @@ namespace TrackedUnitOfWork.Tests
             Add(2, "c");
             _context.Notes.Add(new Note { Id = 7 });
 
-            Assert.Equal(new HashSet<long> { 1, 2 }, _unitOfWork.ChangedUserIds());
+            Assert.Equal(new HashSet<long> { 2 }, _unitOfWork.ChangedUserIds());
         }
 
         [Fact]
