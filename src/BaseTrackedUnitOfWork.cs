@@ -97,21 +97,17 @@ namespace Sellerix.DAL.TrackedUnitOfWork.Core
         {
             // ToList copies the entities now, so the list still holds them after the save changes
             // their state.
-            var changedEntities = ByUser<T>(userId, EntityState.Added)
+            return ByUser<T>(userId, EntityState.Added)
                 .Select(x => x.Entity)
                 .ToList();
-
-            return changedEntities;
         }
 
         // выборка по изменению свойств у всех записей определенного пользователя.
         protected IEnumerable<EntityEntry<T>> ByUser<T>(long userId, EntityState state)
             where T : class, IUserRelated
         {
-            var changedEntities = By<T>(state)
+            return By<T>(state)
                 .Where(e => e.Entity.UserId == userId);
-
-            return changedEntities;
         }
 
         // выборка по изменению свойств у всех записей про всех пользователей.
@@ -120,17 +116,13 @@ namespace Sellerix.DAL.TrackedUnitOfWork.Core
         {
             // The query is deferred and states are read when it is enumerated, so enumerate it
             // before saving to see Added or Modified entries.
-            var changedEntities = _context.ChangeTracker.Entries<T>()
+            return _context.ChangeTracker.Entries<T>()
                 .Where(e => e.State == state);
-
-            return changedEntities;
         }
 
         protected bool HasChanges()
         {
-            bool hasChanges = _context.ChangeTracker.HasChanges();
-
-            return hasChanges;
+            return _context.ChangeTracker.HasChanges();
         }
 
         public HashSet<long> ChangedUserIds()
